@@ -81,7 +81,7 @@ namespace Wiicorder
             {
                 if( b > 127 ) return;
 
-                if( b < 32 )
+                if( b < 32 || b == 127 )
                 {
                     switch( b )
                     {

@@ -51,10 +51,10 @@ public class PortMonitorTests : IDisposable
         Pair( 12 );
         PortMonitor monitor = new PortMonitor( 12 );
         Assert.True( monitor.Online );
-        Send( 12, "ab\tc\bd\r\nx\x80y\x01z\r\b1234567\t12345678\t|\r" + new string( 'a', 255 ) + new string( 'b', 254 ) + "\ttail" );
+        Send( 12, "ab\tc\bd\r\nx\x80y\x01z\x7f\r\b1234567\t12345678\t|\r" + new string( 'a', 255 ) + new string( 'b', 254 ) + "\ttail" );
         Until( () => monitor.GetPartialLine() == "tail" );
         Assert.Equal( "ab      d", monitor.GetCompleteLine() );
-        Assert.Equal( "xyz", monitor.GetCompleteLine() );
+        Assert.Equal( "xy", monitor.GetCompleteLine() );
 
         // Tab stops, a backspace on an empty line, the flush at 255 and a tab at 254.
         Assert.Equal( "1234567 12345678        |", monitor.GetCompleteLine() );
