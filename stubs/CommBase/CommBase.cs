@@ -32,8 +32,9 @@ namespace JH.CommBase
 
         public bool Open()
         {
+            CommBaseSettings settings = CommSettings();
             string folder = Environment.GetEnvironmentVariable( "COMMBASE_PORT_DIR" ) ?? "/dev";
-            SerialPort port = new SerialPort( folder + "/" + CommSettings().port.TrimEnd( ':' ), CommSettings().baudRate );
+            SerialPort port = new SerialPort( folder + "/" + settings.port.TrimEnd( ':' ), settings.baudRate );
             try
             {
                 port.Open();
