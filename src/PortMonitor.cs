@@ -29,6 +29,7 @@ namespace Wiicorder
                 mLines = new Queue();
                 mPartialLine = "";
                 Open();
+                mAutoOpenTimer?.Dispose();
                 mAutoOpenTimer = new Timer( 1000.0 / 10.0 );
                 mAutoOpenTimer.AutoReset = true;
                 mAutoOpenTimer.Elapsed += mAutoOpenTimer_Elapsed;
