@@ -1,6 +1,5 @@
 // Stand-in for JH.CommBase over System.IO.Ports. "COMn:" opens COMn in $COMMBASE_PORT_DIR, else in
-// /dev. The handshake is not applied: System.IO.Ports has no DSR/DTR flow control and a
-// pseudo-terminal no modem lines, so the port opens 8N1 with no flow control.
+// /dev. The handshake is not applied: System.IO.Ports has no DSR/DTR flow control.
 using System;
 using System.IO.Ports;
 using System.Threading;
@@ -50,7 +49,7 @@ namespace JH.CommBase
 
         public void Close()
         {
-            mPort?.Close();
+            lock( this ) mPort?.Close();
         }
 
         protected abstract CommBaseSettings CommSettings();
@@ -71,7 +70,7 @@ namespace JH.CommBase
             catch( Exception )
             {
             }
-            port.Close();
+            lock( this ) port.Close();
         }
     }
 }
